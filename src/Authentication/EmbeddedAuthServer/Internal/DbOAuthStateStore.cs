@@ -245,7 +245,7 @@ internal sealed class DbOAuthStateStore : IOAuthStateStore
         return Task.CompletedTask;
     }
 
-    public Task<(IReadOnlyList<RefreshTokenEntry> Items, int Total)> ListSessionsPagedAsync(
+    public Task<(IReadOnlyList<RefreshTokenEntry> Entries, int Total)> ListSessionsPagedAsync(
         string? query, string? field, int skip, int take,
         CancellationToken cancellationToken = default)
     {

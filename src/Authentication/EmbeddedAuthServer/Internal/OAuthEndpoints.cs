@@ -23,7 +23,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using EPiServer.Shell.Modules;
 
-namespace Dalnonix.Cms.Mcp.Tools.GarriVel.Authentication.EmbeddedAuthServer.Internal;
+namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication.EmbeddedAuthServer.Internal;
 
 /// <summary>
 /// Minimal API endpoints for the embedded OAuth Authorization Server.

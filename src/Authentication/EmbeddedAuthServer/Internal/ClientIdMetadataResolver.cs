@@ -10,7 +10,7 @@ using System.Text.Json;
 using EPiServer.Framework.Cache;
 using Microsoft.Extensions.Logging;
 
-namespace Dalnonix.Cms.Mcp.Tools.GarriVel.Authentication.EmbeddedAuthServer.Internal;
+namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication.EmbeddedAuthServer.Internal;
 
 /// <summary>
 /// Fetches, validates, and optionally caches CIMD client metadata documents.

@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System.Web;
 
-namespace Dalnonix.Cms.Mcp.Tools.GarriVel.Authentication.EmbeddedAuthServer.Internal;
+namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication.EmbeddedAuthServer.Internal;
 
 /// <summary>
 /// Renders the embedded AS consent page. The browser lands here with the signed

@@ -1,0 +1,95 @@
+using System.Net;
+using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Options;
+using Xunit;
+
+namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Tests;
+
+public class HostTests
+{
+    [Fact]
+    public void BaseUrlThatIsNotAbsoluteHttpsStopsTheStart()
+    {
+        using var site = new TestSite(configure: b => b.UseSetting("Optimizely:Cms:Mcp:Authentication:BaseUrl", "http://example.com/path"));
+        Assert.ThrowsAny<OptionsValidationException>(() => site.CreateClient());
+    }
+
+    [Fact]
+    public async Task McpEndpointWithoutTokenPointsAtProtectedResourceMetadata()
+    {
+        using var site = new TestSite();
+        var client = site.CreateClient();
+        var response = await client.PostAsync("/mcp", new StringContent("{}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        var challenge = response.Headers.WwwAuthenticate.ToString();
+        var metadataUrl = System.Text.RegularExpressions.Regex.Match(challenge, "resource_metadata=\"([^\"]+)\"").Groups[1].Value;
+
+        using var metadata = JsonDocument.Parse(await client.GetStringAsync(metadataUrl));
+        Assert.Equal("https://localhost/mcp", metadata.RootElement.GetProperty("resource").GetString());
+        Assert.Equal("https://localhost/_mcpauthz", metadata.RootElement.GetProperty("authorization_servers")[0].GetString());
+        Assert.Equal("mcp:tools", metadata.RootElement.GetProperty("scopes_supported")[0].GetString());
+    }
+
+    [Theory]
+    [InlineData("/_mcpauthz/.well-known/oauth-authorization-server")]
+    [InlineData("/.well-known/oauth-authorization-server/_mcpauthz")]
+    public async Task AuthorizationServerMetadataIsServedAtBothPlaces(string path)
+    {
+        using var site = new TestSite();
+        using var metadata = JsonDocument.Parse(await site.CreateClient().GetStringAsync(path));
+        Assert.Equal("https://localhost/_mcpauthz", metadata.RootElement.GetProperty("issuer").GetString());
+        Assert.Equal("https://localhost/_mcpauthz/token", metadata.RootElement.GetProperty("token_endpoint").GetString());
+    }
+
+    [Fact]
+    public async Task JwksHoldsTheDevelopmentKey()
+    {
+        using var site = new TestSite();
+        using var jwks = JsonDocument.Parse(await site.CreateClient().GetStringAsync("/_mcpauthz/jwks.json"));
+        Assert.Contains(jwks.RootElement.GetProperty("keys").EnumerateArray(), k => k.GetProperty("kid").GetString() == "development-mcp-signing-key");
+    }
+
+    [Fact]
+    public async Task OAuthEndpointsRefusePlainHttp()
+    {
+        using var site = new TestSite();
+        var response = await site.CreateClient("http://localhost").GetAsync("/_mcpauthz/jwks.json");
+        Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+        Assert.Contains("https_required", await response.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task SchemaIsCreatedAtStartAndASecondStartKeepsIt()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"mcp-{Guid.NewGuid():N}.db");
+        using (var first = new TestSite(path))
+        {
+            first.CreateClient();
+            using var connection = new SqliteConnection("Data Source=" + path);
+            connection.Open();
+            using var insert = connection.CreateCommand();
+            insert.CommandText = "INSERT INTO McpOAuthRefreshTokens (SessionId, TokenHash, ClientId, Issuer, CreatedAt, ExpiresAt) VALUES ('s1', 'h1', 'c1', 'i', '2026-01-01', '2999-01-01')";
+            insert.ExecuteNonQuery();
+        }
+
+        using var second = new TestSite(path);
+        second.CreateClient();
+        using var check = new SqliteConnection("Data Source=" + path);
+        check.Open();
+        using var count = check.CreateCommand();
+        count.CommandText = "SELECT COUNT(*) FROM McpOAuthRefreshTokens; SELECT COUNT(*) FROM McpOAuthAuthorizationCodes;";
+        Assert.Equal(1L, count.ExecuteScalar());
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task AdminPageWithoutSignInIsRefused()
+    {
+        using var site = new TestSite();
+        var response = await site.CreateClient().GetAsync("/EPiServer/McpTools/OAuthClients");
+        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        Assert.Contains("/util/login", response.Headers.Location!.ToString());
+    }
+}
