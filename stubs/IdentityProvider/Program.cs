@@ -39,6 +39,8 @@ public class IdentityProviderProgram
             SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256)
         });
 
+        static IResult InvalidGrant() => Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+
         IResult IssueTokens(string clientId, IConfigurationSection user)
         {
             var refreshToken = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
@@ -114,15 +116,15 @@ public class IdentityProviderProgram
                     if (!codes.TryRemove(form["code"].ToString(), out var pending) || pending.ExpiresAt < DateTime.UtcNow
                         || pending.ClientId != clientId || pending.RedirectUri != form["redirect_uri"]
                         || Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))) != pending.CodeChallenge)
-                        return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+                        return InvalidGrant();
                     var codeUser = FindUser(u => u["Subject"] == pending.Subject);
-                    return codeUser is null ? Results.Json(new { error = "invalid_grant" }, statusCode: 400) : IssueTokens(clientId, codeUser);
+                    return codeUser is null ? InvalidGrant() : IssueTokens(clientId, codeUser);
 
                 case "refresh_token":
                     if (!refreshTokens.TryRemove(form["refresh_token"].ToString(), out var grant) || grant.ClientId != clientId)
-                        return Results.Json(new { error = "invalid_grant" }, statusCode: 400);
+                        return InvalidGrant();
                     var refreshUser = FindUser(u => u["Subject"] == grant.Subject);
-                    return refreshUser is null ? Results.Json(new { error = "invalid_grant" }, statusCode: 400) : IssueTokens(clientId, refreshUser);
+                    return refreshUser is null ? InvalidGrant() : IssueTokens(clientId, refreshUser);
 
                 default:
                     return Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400);

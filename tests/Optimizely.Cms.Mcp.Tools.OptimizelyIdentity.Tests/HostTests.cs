@@ -61,7 +61,7 @@ public class HostTests
     }
 
     [Fact]
-    public async Task SchemaIsCreatedAtStartAndASecondStartKeepsIt()
+    public void SchemaIsCreatedAtStartAndASecondStartKeepsIt()
     {
         var path = Path.Combine(Path.GetTempPath(), $"mcp-{Guid.NewGuid():N}.db");
         using (var first = new TestSite(path))
@@ -79,7 +79,9 @@ public class HostTests
         using var check = new SqliteConnection("Data Source=" + path);
         check.Open();
         using var count = check.CreateCommand();
-        count.CommandText = "SELECT COUNT(*) FROM McpOAuthRefreshTokens; SELECT COUNT(*) FROM McpOAuthAuthorizationCodes;";
+        count.CommandText = "SELECT COUNT(*) FROM McpOAuthRefreshTokens";
+        Assert.Equal(1L, count.ExecuteScalar());
+        count.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'McpOAuthAuthorizationCodes'";
         Assert.Equal(1L, count.ExecuteScalar());
         File.Delete(path);
     }
