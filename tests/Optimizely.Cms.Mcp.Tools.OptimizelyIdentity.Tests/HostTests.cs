@@ -61,7 +61,7 @@ public class HostTests
     }
 
     [Fact]
-    public void SchemaIsCreatedAtStartAndASecondStartKeepsIt()
+    public async Task SchemaIsCreatedAtStartAndASecondStartKeepsItAndCleansExpiredRows()
     {
         var path = Path.Combine(Path.GetTempPath(), $"mcp-{Guid.NewGuid():N}.db");
         using (var first = new TestSite(path))
@@ -70,7 +70,7 @@ public class HostTests
             using var connection = new SqliteConnection("Data Source=" + path);
             connection.Open();
             using var insert = connection.CreateCommand();
-            insert.CommandText = "INSERT INTO McpOAuthRefreshTokens (SessionId, TokenHash, ClientId, Issuer, CreatedAt, ExpiresAt) VALUES ('s1', 'h1', 'c1', 'i', '2026-01-01', '2999-01-01')";
+            insert.CommandText = "INSERT INTO McpOAuthRefreshTokens (SessionId, TokenHash, ClientId, Issuer, CreatedAt, ExpiresAt) VALUES ('s1', 'h1', 'c1', 'i', '2026-01-01', '2999-01-01'), ('s2', 'h2', 'c1', 'i', '2000-01-01', '2000-01-02')";
             insert.ExecuteNonQuery();
         }
 
@@ -80,7 +80,10 @@ public class HostTests
         check.Open();
         using var count = check.CreateCommand();
         count.CommandText = "SELECT COUNT(*) FROM McpOAuthRefreshTokens";
-        Assert.Equal(1L, count.ExecuteScalar());
+        for (var i = 0; i < 600 && (long)count.ExecuteScalar()! > 1; i++)
+            await Task.Delay(50);
+        count.CommandText = "SELECT group_concat(SessionId) FROM McpOAuthRefreshTokens";
+        Assert.Equal("s1", count.ExecuteScalar());
         count.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'McpOAuthAuthorizationCodes'";
         Assert.Equal(1L, count.ExecuteScalar());
         File.Delete(path);
