@@ -150,7 +150,7 @@ internal sealed class ClientIdMetadataResolver : IClientIdMetadataResolver
                 HttpCompletionOption.ResponseHeadersRead,
                 cancellationToken);
         }
-        catch (SsrfBlockedException)
+        catch (Exception ex) when (ex is SsrfBlockedException || ex.InnerException is SsrfBlockedException)
         {
             throw new ClientIdMetadataException("Client ID URL resolved to a blocked address.");
         }
