@@ -1,4 +1,6 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Hosting;
@@ -49,6 +51,38 @@ public class HostTests
         using var site = new TestSite();
         using var jwks = JsonDocument.Parse(await site.CreateClient().GetStringAsync("/_mcpauthz/jwks.json"));
         Assert.Contains(jwks.RootElement.GetProperty("keys").EnumerateArray(), k => k.GetProperty("kid").GetString() == "development-mcp-signing-key");
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task JwksPrefersTheOidcSigningCertificatesElseListsAll(bool withOidcSigning)
+    {
+        var names = withOidcSigning ? new[] { "oidc-signing", "other" } : new[] { "other" };
+        var thumbprints = new List<string>();
+        var paths = new List<string>();
+        using var site = new TestSite(configure: b =>
+        {
+            for (var i = 0; i < names.Length; i++)
+            {
+                using var rsa = RSA.Create(2048);
+                using var certificate = new CertificateRequest("CN=" + names[i], rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                    .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+                var path = Path.Combine(Path.GetTempPath(), $"mcp-{Guid.NewGuid():N}.pfx");
+                File.WriteAllBytes(path, certificate.Export(X509ContentType.Pfx, "pw"));
+                thumbprints.Add(certificate.Thumbprint);
+                paths.Add(path);
+                b.UseSetting($"EPiServer:Certificates:{i}:Name", names[i]);
+                b.UseSetting($"EPiServer:Certificates:{i}:Path", path);
+                b.UseSetting($"EPiServer:Certificates:{i}:Password", "pw");
+            }
+        });
+        using var jwks = JsonDocument.Parse(await site.CreateClient().GetStringAsync("/_mcpauthz/jwks.json"));
+        var kids = jwks.RootElement.GetProperty("keys").EnumerateArray().Select(k => k.GetProperty("kid").GetString()).ToList();
+        Assert.Contains(thumbprints[0], kids);
+        if (withOidcSigning)
+            Assert.DoesNotContain(thumbprints[1], kids);
+        paths.ForEach(File.Delete);
     }
 
     [Fact]
