@@ -45,11 +45,11 @@ public class CimdTests
     private static Task<HttpResponseMessage> AuthorizeAsync(HttpClient client, string redirectUri = TestSite.RedirectUri) =>
         client.GetAsync(TestSite.AuthorizePath(DocumentUrl, redirectUri));
 
-    private static async Task<(string Page, string ConsentPath)> OpenConsentAsync(HttpClient client)
+    private static async Task<string> OpenConsentAsync(HttpClient client)
     {
         var consent = (await AuthorizeAsync(client)).Headers.Location!;
         Assert.Equal("/EPiServer/McpTools/Consent", consent.AbsolutePath);
-        return (await client.GetStringAsync(consent), consent.PathAndQuery);
+        return await client.GetStringAsync(consent);
     }
 
     private static string Field(string page, string name) =>
@@ -60,7 +60,7 @@ public class CimdTests
     {
         using var site = Site(new DocumentServer());
         var client = site.CreateClient();
-        var (page, _) = await OpenConsentAsync(client);
+        var page = await OpenConsentAsync(client);
         Assert.Contains("Authorize Document Client", page);
         Assert.Contains("href=\"https://client.example/\"", page);
         Assert.Contains("<strong>127.0.0.1</strong>", page);
@@ -74,11 +74,7 @@ public class CimdTests
         var redirect = await site.SignInUpstreamAsync(client, approve.Headers.Location!);
         var code = QueryHelpers.ParseQuery(redirect.Query)["code"]!;
 
-        var (response, body) = await TestSite.PostTokenAsync(client, new()
-        {
-            ["grant_type"] = "authorization_code", ["code"] = code, ["client_id"] = DocumentUrl,
-            ["redirect_uri"] = TestSite.RedirectUri, ["code_verifier"] = TestSite.Verifier
-        });
+        var (response, body) = await TestSite.RedeemCodeAsync(client, code, clientId: DocumentUrl);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.False(string.IsNullOrEmpty(body.GetProperty("access_token").GetString()));
     }
@@ -157,7 +153,7 @@ public class CimdTests
     {
         using var site = Site(new DocumentServer());
         var client = site.CreateClient();
-        var (page, _) = await OpenConsentAsync(client);
+        var page = await OpenConsentAsync(client);
         var response = await client.PostAsync("/EPiServer/McpTools/Consent/Approve",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["state"] = Field(page, "state") }));
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
@@ -167,7 +163,7 @@ public class CimdTests
     public async Task CancelGoesBackToTheClientWithAccessDeniedAndItsState()
     {
         using var site = Site(new DocumentServer());
-        var (page, _) = await OpenConsentAsync(site.CreateClient());
+        var page = await OpenConsentAsync(site.CreateClient());
         var cancel = WebUtility.HtmlDecode(Regex.Match(page, "<a href=\"([^\"]*)\">Cancel</a>").Groups[1].Value);
         Assert.Equal(TestSite.RedirectUri + "?error=access_denied&state=client-state", cancel);
     }

@@ -80,8 +80,8 @@ public sealed class TestSite : IDisposable
         return (response, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
     }
 
-    public static Task<(HttpResponseMessage Response, JsonElement Body)> RedeemCodeAsync(HttpClient client, string code, string verifier = Verifier, string redirectUri = RedirectUri) =>
-        PostTokenAsync(client, new() { ["grant_type"] = "authorization_code", ["code"] = code, ["client_id"] = ClientId, ["redirect_uri"] = redirectUri, ["code_verifier"] = verifier });
+    public static Task<(HttpResponseMessage Response, JsonElement Body)> RedeemCodeAsync(HttpClient client, string code, string verifier = Verifier, string redirectUri = RedirectUri, string clientId = ClientId) =>
+        PostTokenAsync(client, new() { ["grant_type"] = "authorization_code", ["code"] = code, ["client_id"] = clientId, ["redirect_uri"] = redirectUri, ["code_verifier"] = verifier });
 
     public static Task<(HttpResponseMessage Response, JsonElement Body)> RefreshAsync(HttpClient client, string refreshToken) =>
         PostTokenAsync(client, new() { ["grant_type"] = "refresh_token", ["refresh_token"] = refreshToken, ["client_id"] = ClientId });
