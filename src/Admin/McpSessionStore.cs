@@ -114,6 +114,7 @@ internal sealed class McpSessionStore : RestControllerBase
   /// </summary>
   private static SessionDto ToSessionDto(RefreshTokenEntry entry) => new() {
     SessionId = entry.SessionId,
+    SubjectId = entry.SubjectId,
     Username = entry.Username,
     ClientId = entry.ClientId,
     ClientName = entry.ClientName ?? entry.ClientId,

@@ -7,6 +7,7 @@ namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Admin;
 internal sealed class SessionDto
 {
   public string? SessionId { get; init; }
+  public string? SubjectId { get; init; }
   public string? Username { get; init; }
   public string? ClientId { get; init; }
   public string? ClientName { get; init; }

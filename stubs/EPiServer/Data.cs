@@ -63,14 +63,16 @@ namespace EPiServer.Data
 
     /// <summary>
     /// Rewrites SQL Server forms into SQLite ones as the text is set: DELETE ... OUTPUT DELETED.x
-    /// becomes DELETE ... RETURNING x, OFFSET/FETCH becomes LIMIT/OFFSET, and
-    /// IF OBJECT_ID(...) IS NULL CREATE TABLE becomes CREATE TABLE IF NOT EXISTS.
+    /// becomes DELETE ... RETURNING x, OFFSET/FETCH becomes LIMIT/OFFSET,
+    /// IF OBJECT_ID(...) IS NULL CREATE TABLE becomes CREATE TABLE IF NOT EXISTS, and LIKE @x takes
+    /// the value's [_], [%] and [[] escapes as \_, \% and [ with '\' as its escape character.
     /// </summary>
     internal sealed class SqlServerDialectCommand : SqliteCommand
     {
         private static readonly Regex DeleteOutput = new(@"DELETE FROM (\w+)\s+OUTPUT\s+(.+?)\s+WHERE\s+(.+)$", RegexOptions.Singleline);
         private static readonly Regex OffsetFetch = new(@"OFFSET (@\w+) ROWS FETCH NEXT (@\w+) ROWS ONLY");
         private static readonly Regex CreateIfMissing = new(@"IF OBJECT_ID\(N'(?:dbo\.)?\w+', N'U'\) IS NULL\s+CREATE TABLE (?:dbo\.)?");
+        private static readonly Regex LikeParameter = new(@"LIKE (@\w+)");
 
         [AllowNull]
         public override string CommandText
@@ -85,6 +87,7 @@ namespace EPiServer.Data
                 $"DELETE FROM {m.Groups[1].Value} WHERE {m.Groups[3].Value.TrimEnd()} RETURNING {m.Groups[2].Value.Replace("DELETED.", "")}");
             sql = OffsetFetch.Replace(sql, "LIMIT $2 OFFSET $1");
             sql = CreateIfMissing.Replace(sql, "CREATE TABLE IF NOT EXISTS ");
+            sql = LikeParameter.Replace(sql, @"LIKE replace(replace(replace(replace($1, '\', '\\'), '[_]', '\_'), '[%]', '\%'), '[[]', '[') ESCAPE '\'");
             return sql.Replace("(MAX)", "");
         }
     }

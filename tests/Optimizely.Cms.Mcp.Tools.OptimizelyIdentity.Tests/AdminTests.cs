@@ -78,6 +78,13 @@ public class AdminTests
 
         var clients = await GetJsonAsync(client, Store + "?view=clients");
         Assert.Equal(TestSite.ClientId, clients.EnumerateArray().Single().GetProperty("clientId").GetString());
+
+        // '_' and '%' in a search are matched as themselves, not as wildcards.
+        site.Idp.Services.GetRequiredService<IConfiguration>()["Users:0:Username"] = "john_doe";
+        var mcpClient = site.CreateClient();
+        await TestSite.RedeemCodeAsync(mcpClient, await site.GetCodeAsync(mcpClient, "john_doe"));
+        Assert.Equal("john_doe", (await GetJsonAsync(client, Store + "?query=_&field=user")).EnumerateArray().Single().GetProperty("username").GetString());
+        Assert.Equal(0, (await GetJsonAsync(client, Store + "?query=%25&field=user")).GetArrayLength());
     }
 
     [Fact]
@@ -97,7 +104,9 @@ public class AdminTests
         Assert.Equal(0, (await GetJsonAsync(client, Store)).GetArrayLength());
 
         await OpenAdminPageAsync(site, sessions: 1);
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync(Store + "RevokeUser", new { SubjectId = "00u-editor-1" })).StatusCode);
+        var subjectId = (await GetJsonAsync(client, Store))[0].GetProperty("subjectId").GetString();
+        Assert.Equal("00u-editor-1", subjectId);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync(Store + "RevokeUser", new { SubjectId = subjectId })).StatusCode);
         Assert.Equal(0, (await GetJsonAsync(client, Store)).GetArrayLength());
     }
 

@@ -3,6 +3,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Internal;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -36,11 +38,20 @@ public class CimdTests
     private static string Document(string clientId = DocumentUrl, string redirectUris = $"[\"{TestSite.RedirectUri}\"]") =>
         $"{{\"client_id\":\"{clientId}\",\"client_name\":\"Document Client\",\"client_uri\":\"https://client.example/\",\"redirect_uris\":{redirectUris}}}";
 
-    private static TestSite Site(DocumentServer server, bool enabled = true) => new(configure: b =>
+    private static TestSite Site(DocumentServer server, bool enabled = true, ISystemClock? clock = null) => new(configure: b =>
     {
         b.UseSetting("Optimizely:Cms:Mcp:Authentication:EnableClientIdMetadataDocuments", enabled.ToString());
-        b.ConfigureTestServices(services => services.AddHttpClient("CimdBackchannel").ConfigurePrimaryHttpMessageHandler(() => server));
+        b.ConfigureTestServices(services =>
+        {
+            services.AddHttpClient("CimdBackchannel").ConfigurePrimaryHttpMessageHandler(() => server);
+            services.Configure<MemoryCacheOptions>(options => options.Clock = clock ?? options.Clock);
+        });
     });
+
+    private sealed class TestClock : ISystemClock
+    {
+        public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UtcNow;
+    }
 
     private static Task<HttpResponseMessage> AuthorizeAsync(HttpClient client, string redirectUri = TestSite.RedirectUri) =>
         client.GetAsync(TestSite.AuthorizePath(DocumentUrl, redirectUri));
@@ -126,6 +137,18 @@ public class CimdTests
         Assert.Equal(HttpStatusCode.Redirect, (await AuthorizeAsync(client)).StatusCode);
         Assert.Equal(HttpStatusCode.Redirect, (await AuthorizeAsync(client)).StatusCode);
         Assert.Equal(fetches, server.Fetches);
+    }
+
+    [Fact]
+    public async Task TheDocumentIsFetchedAgainOnceItsMaxAgeHasPassedHoweverOftenItIsUsed()
+    {
+        var server = new DocumentServer { CacheControl = "max-age=60" };
+        var clock = new TestClock();
+        using var site = Site(server, clock: clock);
+        var client = site.CreateClient();
+        for (var i = 0; i < 3; i++, clock.UtcNow = clock.UtcNow.AddSeconds(40))
+            Assert.Equal(HttpStatusCode.Redirect, (await AuthorizeAsync(client)).StatusCode);
+        Assert.Equal(2, server.Fetches);
     }
 
     [Fact]

@@ -128,7 +128,9 @@ public class FlowTests
         var (response, refreshed) = await TestSite.RefreshAsync(client, oldToken);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.NotEqual(oldToken, refreshed.GetProperty("refresh_token").GetString());
-        Assert.Equal("00u-editor-1", new JsonWebToken(refreshed.GetProperty("access_token").GetString()).Subject);
+        var refreshedToken = new JsonWebToken(refreshed.GetProperty("access_token").GetString());
+        Assert.Equal("00u-editor-1", refreshedToken.Subject);
+        Assert.Equal("editor@example.com", refreshedToken.GetPayloadValue<string>("preferred_username"));
         Assert.Equal(HttpStatusCode.BadRequest, (await TestSite.RefreshAsync(client, oldToken)).Response.StatusCode);
     }
 

@@ -1,10 +1,14 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.IdentityModel.JsonWebTokens;
+using Microsoft.IdentityModel.Tokens;
 using Xunit;
 
 namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Tests;
@@ -46,11 +50,42 @@ public class HostTests
     }
 
     [Fact]
-    public async Task JwksHoldsTheDevelopmentKey()
+    public async Task JwksHoldsThePublicHalfOfTheDevelopmentKeyThatChecksIssuedTokens()
     {
         using var site = new TestSite();
-        using var jwks = JsonDocument.Parse(await site.CreateClient().GetStringAsync("/_mcpauthz/jwks.json"));
-        Assert.Contains(jwks.RootElement.GetProperty("keys").EnumerateArray(), k => k.GetProperty("kid").GetString() == "development-mcp-signing-key");
+        var client = site.CreateClient();
+        var json = await client.GetStringAsync("/_mcpauthz/jwks.json");
+        using var jwks = JsonDocument.Parse(json);
+        var key = Assert.Single(jwks.RootElement.GetProperty("keys").EnumerateArray());
+        Assert.Equal("development-mcp-signing-key", key.GetProperty("kid").GetString());
+        Assert.True(key.TryGetProperty("n", out _) && key.TryGetProperty("e", out _));
+        foreach (var member in new[] { "d", "p", "q", "dp", "dq", "qi" })
+            Assert.False(key.TryGetProperty(member, out _), member);
+
+        var (_, tokens) = await TestSite.RedeemCodeAsync(client, await site.GetCodeAsync(client));
+        var accessToken = tokens.GetProperty("access_token").GetString();
+        var result = await new JsonWebTokenHandler().ValidateTokenAsync(accessToken, new TokenValidationParameters
+        {
+            ValidIssuer = "https://localhost/_mcpauthz", ValidAudience = "https://localhost/mcp", IssuerSigningKeys = new JsonWebKeySet(json).GetSigningKeys()
+        });
+        Assert.True(result.IsValid, result.Exception?.Message);
+        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp") { Content = new StringContent("{}", System.Text.Encoding.UTF8, "application/json") };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+        Assert.NotEqual(HttpStatusCode.Unauthorized, (await client.SendAsync(request)).StatusCode);
+    }
+
+    [Fact]
+    public async Task BaseUrlIsTheBaseOfTheEndpointsAndTheUpstreamCallback()
+    {
+        const string baseUrl = "https://mcp.example.com";
+        using var site = new TestSite(configure: b => b.UseSetting("Optimizely:Cms:Mcp:Authentication:BaseUrl", baseUrl));
+        var client = site.CreateClient();
+        using var metadata = JsonDocument.Parse(await client.GetStringAsync("/_mcpauthz/.well-known/oauth-authorization-server"));
+        foreach (var name in new[] { "issuer", "authorization_endpoint", "token_endpoint", "revocation_endpoint", "jwks_uri" })
+            Assert.StartsWith(baseUrl + "/_mcpauthz", metadata.RootElement.GetProperty(name).GetString());
+
+        var upstream = (await client.GetAsync(TestSite.AuthorizePath())).Headers.Location!;
+        Assert.Equal(baseUrl + "/_mcpauthz/callback", QueryHelpers.ParseQuery(upstream.Query)["redirect_uri"]);
     }
 
     [Theory]

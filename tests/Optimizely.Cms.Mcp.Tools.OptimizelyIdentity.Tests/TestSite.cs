@@ -54,24 +54,24 @@ public sealed class TestSite : IDisposable
 
     /// <summary>Signs the user in on the identity provider from its authorize URL and follows the
     /// site's callback; gives the redirect to the MCP client.</summary>
-    public async Task<Uri> SignInUpstreamAsync(HttpClient client, Uri upstreamAuthorize, string decision = "allow")
+    public async Task<Uri> SignInUpstreamAsync(HttpClient client, Uri upstreamAuthorize, string decision = "allow", string username = "editor@example.com")
     {
         var query = QueryHelpers.ParseQuery(upstreamAuthorize.Query);
         var idp = Idp.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         var form = new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["client_id"] = query["client_id"]!, ["redirect_uri"] = query["redirect_uri"]!, ["state"] = query["state"]!,
-            ["code_challenge"] = query["code_challenge"]!, ["username"] = "editor@example.com", ["password"] = "editor-password", ["decision"] = decision
+            ["code_challenge"] = query["code_challenge"]!, ["username"] = username, ["password"] = "editor-password", ["decision"] = decision
         });
         var callback = (await idp.PostAsync("/v1/authorize", form)).Headers.Location!;
         return (await client.GetAsync(callback)).Headers.Location!;
     }
 
     /// <summary>Runs authorize and upstream sign-in for the pre-registered client; gives its code.</summary>
-    public async Task<string> GetCodeAsync(HttpClient client)
+    public async Task<string> GetCodeAsync(HttpClient client, string username = "editor@example.com")
     {
         var upstream = (await client.GetAsync(AuthorizePath())).Headers.Location!;
-        return QueryHelpers.ParseQuery((await SignInUpstreamAsync(client, upstream)).Query)["code"]!;
+        return QueryHelpers.ParseQuery((await SignInUpstreamAsync(client, upstream, username: username)).Query)["code"]!;
     }
 
     public static async Task<(HttpResponseMessage Response, JsonElement Body)> PostTokenAsync(HttpClient client, Dictionary<string, string> form)

@@ -78,7 +78,7 @@ public class EmbeddedAuthServerOptions
             && string.IsNullOrEmpty(uri.Fragment);
     }
 
-    private string GetBaseUrl(Microsoft.AspNetCore.Http.HttpRequest request)
+    internal string GetBaseUrl(Microsoft.AspNetCore.Http.HttpRequest request)
     {
         if (!string.IsNullOrWhiteSpace(BaseUrl))
             return BaseUrl.TrimEnd('/');

@@ -80,12 +80,12 @@ internal sealed class ClientIdMetadataResolver : IClientIdMetadataResolver
             if (cacheTtl > TimeSpan.Zero)
             {
                 // A zero TTL (no-store, no-cache or max-age=0) skips this block, so the next call
-                // fetches again. Sliding expiration restarts the window on each hit: a 10-minute
-                // entry read every 5 minutes does not expire. The shared master key groups every
-                // metadata entry under one dependency.
+                // fetches again. Absolute expiration ends the entry once the TTL has passed since
+                // the fetch, however often it is read, as max-age means. The shared master key
+                // groups every metadata entry under one dependency.
                 var policy = new CacheEvictionPolicy(
                     cacheTtl,
-                    CacheTimeoutType.Sliding,
+                    CacheTimeoutType.Absolute,
                     null,
                     masterKeys: new[] { CacheMasterKey });
                 _cache.Insert(cacheKey, metadata, policy);

@@ -9,6 +9,7 @@
 using EPiServer.Framework.Localization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Options;
 using System.Web;
 
 namespace Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication.EmbeddedAuthServer.Internal;
@@ -31,15 +32,18 @@ internal sealed class ConsentController : Controller
     private readonly HmacStateService _hmacStateService;
     private readonly IUpstreamIdentityProvider _provider;
     private readonly LocalizationService _localization;
+    private readonly IOptionsMonitor<EmbeddedAuthServerOptions> _options;
 
     public ConsentController(
         HmacStateService hmacStateService,
         IUpstreamIdentityProvider provider,
-        LocalizationService localization)
+        LocalizationService localization,
+        IOptionsMonitor<EmbeddedAuthServerOptions> options)
     {
         _hmacStateService = hmacStateService;
         _provider = provider;
         _localization = localization;
+        _options = options;
     }
 
     [HttpGet]
@@ -118,9 +122,9 @@ internal sealed class ConsentController : Controller
         var upstreamChallenge = OAuthEndpoints.ComputeS256Challenge(
             authState.TalroRiaCodeVerifier ?? "");
 
-        // Built from the current request's scheme and host plus the provider's path, so the
-        // callback follows whatever host the browser used.
-        var callbackUri = $"{Request.Scheme}://{Request.Host}{_provider.CallbackPath}";
+        // Built from BaseUrl when set, else the current request's scheme and host, plus the
+        // provider's path, as HandleAuthorize does.
+        var callbackUri = $"{_options.CurrentValue.GetBaseUrl(Request)}{_provider.CallbackPath}";
 
         // The verified state is signed again and sent upstream as the state value, together with
         // the S256 challenge computed from the stored verifier.

@@ -297,13 +297,13 @@ internal static class OAuthEndpoints
             // Metadata-document clients are sent to a consent page with the signed state as its
             // only parameter; the upstream challenge computed above is not used in this branch.
             var consentPath = ResolveConsentPath(httpContext);
-            var consentUrl = $"{httpContext.Request.Scheme}://{httpContext.Request.Host}/{consentPath}?state={Uri.EscapeDataString(signedState)}";
+            var consentUrl = $"{optionsMonitor.CurrentValue.GetBaseUrl(httpContext.Request)}/{consentPath}?state={Uri.EscapeDataString(signedState)}";
             return Results.Redirect(consentUrl);
         }
 
-        // Scheme and host come from the current request, so the callback URI follows whatever host
-        // the client reached.
-        var callbackUri = $"{httpContext.Request.Scheme}://{httpContext.Request.Host}{provider.CallbackPath}";
+        // The base is BaseUrl when set, else the current request's scheme and host, as for the
+        // issuer.
+        var callbackUri = $"{optionsMonitor.CurrentValue.GetBaseUrl(httpContext.Request)}{provider.CallbackPath}";
 
         var authorizeUrl = provider.BuildAuthorizeUrl(new UpstreamAuthorizeContext
         {
@@ -436,7 +436,7 @@ internal static class OAuthEndpoints
         }
 
         // Exchange the code for identity claims with the upstream provider
-        var callbackUri = $"{httpContext.Request.Scheme}://{httpContext.Request.Host}{provider.CallbackPath}";
+        var callbackUri = $"{optionsMonitor.CurrentValue.GetBaseUrl(httpContext.Request)}{provider.CallbackPath}";
 
         UpstreamIdentityResult? identityResult;
         try
@@ -707,11 +707,14 @@ internal static class OAuthEndpoints
         }
 
         // Re-validate the user's identity with the upstream provider using their encrypted upstream refresh token.
-        var principal = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("sub", entry.SubjectId ?? "") }, "TalroRia"));
+        var claims = new List<Claim> { new("sub", entry.SubjectId ?? "") };
+        if (!string.IsNullOrEmpty(entry.Username))
+            claims.Add(new("preferred_username", entry.Username));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, "TalroRia"));
 
-        // The revalidation principal built above carries only the stored subject, or an empty
-        // string when none was stored; its non-empty authentication type makes the identity
-        // authenticated.
+        // The revalidation principal built above carries the stored subject, or an empty string
+        // when none was stored, and the stored username when there is one; its non-empty
+        // authentication type makes the identity authenticated.
         var protector = dataProtectionProvider.CreateProtector("EmbeddedAuthServer.UpstreamRefreshToken");
         string? decryptedUpstreamRefreshToken = null;
 
@@ -843,9 +846,8 @@ internal static class OAuthEndpoints
         // The prefix is recomputed per request from current options, so the advertised URLs follow
         // the prefix in effect now.
         var prefix = options.PathPrefix.TrimEnd('/');
-        // Endpoint URLs are absolute, built from the request's scheme and host, while the issuer
-        // comes from GetIssuer.
-        var baseUrl = $"{httpContext.Request.Scheme}://{httpContext.Request.Host}";
+        // Endpoint URLs are absolute, built on the same base as the issuer from GetIssuer.
+        var baseUrl = options.GetBaseUrl(httpContext.Request);
 
         var metadata = new Dictionary<string, object>
         {
@@ -962,7 +964,7 @@ internal static class OAuthEndpoints
     {
         var protectedOptions = httpContext.RequestServices.GetRequiredService<IOptions<ProtectedModuleOptions>>();
         // Leading '~' and '/' and a trailing '/' are stripped, so a root of "~/modules/" gives
-        // "modules/McpTools/Consent", which HandleAuthorize prefixes with scheme, host and '/'.
+        // "modules/McpTools/Consent", which HandleAuthorize prefixes with the base URL and '/'.
         return protectedOptions.Value.RootPath.TrimStart('~', '/').TrimEnd('/') + "/McpTools/Consent";
     }
 

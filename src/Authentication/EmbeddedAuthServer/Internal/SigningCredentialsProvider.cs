@@ -5,6 +5,7 @@
  * loaded key is published and accepted for validation, so tokens signed by any listed key stay
  * checkable.
  */
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 using EPiServer.Security;
@@ -55,10 +56,12 @@ internal sealed partial class SigningCredentialsProvider
     foreach (var entry in _keys.Value)
     {
       // Only certificate keys and RSA keys can be turned into a JWK, so any other key type set as
-      // DevelopmentKey makes this throw.
+      // DevelopmentKey makes this throw. An RSA key is converted from its public parameters alone,
+      // so the private members never reach the published set.
       var jwk = entry.Key switch {
         X509SecurityKey x509 => JsonWebKeyConverter.ConvertFromX509SecurityKey(x509),
-        RsaSecurityKey rsa => JsonWebKeyConverter.ConvertFromRSASecurityKey(rsa),
+        RsaSecurityKey rsa => JsonWebKeyConverter.ConvertFromRSASecurityKey(new RsaSecurityKey(rsa.Rsa?.ExportParameters(false)
+          ?? new RSAParameters { Modulus = rsa.Parameters.Modulus, Exponent = rsa.Parameters.Exponent })),
         _ => throw new InvalidOperationException($"Unsupported key type: {entry.Key.GetType().Name}")
       };
       jwk.Use = "sig";

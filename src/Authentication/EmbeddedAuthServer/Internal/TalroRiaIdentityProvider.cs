@@ -228,10 +228,11 @@ internal sealed partial class TalroRiaIdentityProvider : IUpstreamIdentityProvid
             return null;
         }
 
-        // preferred_username is passed as null, so the refreshed principal carries only sub and
-        // roles. The newly issued refresh token is returned so the caller can replace the stored
-        // one.
-        return new UpstreamRevalidationResult(BuildPrincipal(subClaim, null, roles), talroRiaTokens.RefreshToken);
+        // preferred_username is kept from the current principal, so the refreshed principal still
+        // names the user. The newly issued refresh token is returned so the caller can replace the
+        // stored one.
+        return new UpstreamRevalidationResult(
+            BuildPrincipal(subClaim, context.CurrentPrincipal.FindFirst("preferred_username")?.Value, roles), talroRiaTokens.RefreshToken);
     }
 
     /// <summary>
