@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -198,8 +197,6 @@ public class FlowTests
             Expires = DateTime.UtcNow.AddMinutes(expiresInMinutes),
             SigningCredentials = site.Site.Services.GetRequiredService<SigningCredentialsProvider>().GetSigningCredentials()
         });
-        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp") { Content = new StringContent("{}", System.Text.Encoding.UTF8, "application/json") };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(request)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await TestSite.PostMcpAsync(client, token)).StatusCode);
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
@@ -69,9 +68,7 @@ public class HostTests
             ValidIssuer = "https://localhost/_mcpauthz", ValidAudience = "https://localhost/mcp", IssuerSigningKeys = new JsonWebKeySet(json).GetSigningKeys()
         });
         Assert.True(result.IsValid, result.Exception?.Message);
-        var request = new HttpRequestMessage(HttpMethod.Post, "/mcp") { Content = new StringContent("{}", System.Text.Encoding.UTF8, "application/json") };
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-        Assert.NotEqual(HttpStatusCode.Unauthorized, (await client.SendAsync(request)).StatusCode);
+        Assert.NotEqual(HttpStatusCode.Unauthorized, (await TestSite.PostMcpAsync(client, accessToken)).StatusCode);
     }
 
     [Fact]
