@@ -151,11 +151,13 @@ public class CimdTests
         Assert.Equal(2, server.Fetches);
     }
 
-    [Fact]
-    public async Task TheSsrfSafeHandlerRefusesALoopbackDocumentUrl()
+    [Theory]
+    [InlineData("https://localhost/mcp/client.json")]
+    [InlineData("https://[::ffff:127.0.0.2]/mcp/client.json")]
+    public async Task TheSsrfSafeHandlerRefusesALoopbackDocumentUrl(string clientId)
     {
         using var site = new TestSite();
-        var response = await site.CreateClient().GetAsync(TestSite.AuthorizePath("https://localhost/mcp/client.json"));
+        var response = await site.CreateClient().GetAsync(TestSite.AuthorizePath(clientId));
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("blocked address", await response.Content.ReadAsStringAsync());
     }

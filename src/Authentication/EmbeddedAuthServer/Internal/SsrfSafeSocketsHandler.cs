@@ -133,6 +133,12 @@ internal static class SsrfSafeSocketsHandler
       return true;
     }
 
+    // 127.0.0.0/8 — loopback, also reached through an IPv4-mapped IPv6 address
+    if (bytes[0] == 127)
+    {
+      return true;
+    }
+
     // 10.0.0.0/8
     if (bytes[0] == 10)
     {
