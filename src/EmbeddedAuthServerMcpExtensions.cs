@@ -22,6 +22,7 @@ using Microsoft.IdentityModel.Tokens;
 using ModelContextProtocol.AspNetCore.Authentication;
 using ModelContextProtocol.Authentication;
 using Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Admin;
+using Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication;
 using Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication.EmbeddedAuthServer;
 using Optimizely.Cms.Mcp.Tools.OptimizelyIdentity.Authentication.EmbeddedAuthServer.Internal;
 using EPiServer.DependencyInjection;
@@ -69,19 +70,19 @@ public static class EmbeddedAuthServerMcpExtensions
         services.TryAddSingleton<IClientIdMetadataResolver, ClientIdMetadataResolver>();
         // This named client used for client metadata lookups gets its primary handler from
         // SsrfSafeSocketsHandler.Create instead of the default handler.
-        services.AddHttpClient("CimdBackchannel")
+        services.AddHttpClient(ClientIdMetadataResolver.HttpClientName)
             .ConfigurePrimaryHttpMessageHandler(SsrfSafeSocketsHandler.Create);
 
         services.AddAuthentication()
-            .AddJwtBearer("mcp-embedded-auth", _ => { })
+            .AddJwtBearer(McpDefaults.McpEmbeddedAuthScheme, _ => { })
             .AddMcp(options =>
             {
                 // The MCP scheme delegates authenticate calls to the JWT scheme but keeps its own
                 // challenge handling.
-                options.ForwardAuthenticate = "mcp-embedded-auth";
+                options.ForwardAuthenticate = McpDefaults.McpEmbeddedAuthScheme;
             });
 
-        services.AddOptions<JwtBearerOptions>("mcp-embedded-auth")
+        services.AddOptions<JwtBearerOptions>(McpDefaults.McpEmbeddedAuthScheme)
             .Configure<SigningCredentialsProvider, IOptionsMonitor<EmbeddedAuthServerOptions>, ILoggerFactory>(
                 (jwtOptions, signingCredentialsProvider, authServerOptions, loggerFactory) =>
                 {
@@ -163,7 +164,7 @@ public static class EmbeddedAuthServerMcpExtensions
 
         // The name "McpAuth" matches the scheme the McpEmbeddedAuth policy uses, so these events
         // apply to that scheme.
-        services.AddOptions<McpAuthenticationOptions>("McpAuth")
+        services.AddOptions<McpAuthenticationOptions>(McpAuthenticationDefaults.AuthenticationScheme)
             .Configure<IOptionsMonitor<EmbeddedAuthServerOptions>>((mcpOptions, authServerOptions) =>
             {
                 mcpOptions.Events = new McpAuthenticationEvents
@@ -189,9 +190,9 @@ public static class EmbeddedAuthServerMcpExtensions
             });
 
         services.AddAuthorizationBuilder()
-            .AddPolicy("McpEmbeddedAuth", policy =>
+            .AddPolicy(McpDefaults.McpEmbeddedAuthPolicy, policy =>
             {
-                policy.AuthenticationSchemes.Add("McpAuth");
+                policy.AuthenticationSchemes.Add(McpAuthenticationDefaults.AuthenticationScheme);
                 policy.RequireAuthenticatedUser();
             });
 
@@ -201,7 +202,7 @@ public static class EmbeddedAuthServerMcpExtensions
                 manager.FeatureProviders.Add(new McpToolsControllerFeatureProvider());
             });
 
-        services.TryAddProtectedShellModule("McpTools");
+        services.TryAddProtectedShellModule(OAuthClientsModule.ModuleName);
         services.TryAddTransient<OAuthClientsModule>();
         services.AddTransient<EPiServer.Shell.Navigation.IMenuProvider, OAuthClientsMenuProvider>();
 
@@ -211,7 +212,7 @@ public static class EmbeddedAuthServerMcpExtensions
     public static TBuilder RequireEmbeddedAuthAuthorization<TBuilder>(this TBuilder builder)
         where TBuilder : IEndpointConventionBuilder
     {
-        builder.RequireAuthorization("McpEmbeddedAuth");
+        builder.RequireAuthorization(McpDefaults.McpEmbeddedAuthPolicy);
         return builder;
     }
 

@@ -25,7 +25,7 @@ internal sealed class OAuthClientsMenuProvider : IMenuProvider
     // entry under the admin access rights section.
     var menuItem = new UrlMenuItem(
       _localization.GetString("/opaltools/mcpclients/menuitem", "MCP Sessions"),
-      "/global/cms/admin/accessrights/mcpclients",
+      CmsAdminMenuPath + "/accessrights/mcpclients",
       Paths.ToResource(GetType(), "OAuthClients"));
     menuItem.SortIndex = 1010;
     menuItem.Alignment = MenuItemAlignment.Left;
