@@ -88,7 +88,7 @@ internal static class OAuthEndpoints
     }
 
     /// <summary>
-    /// Step 3: GET {prefix}/authorize
+    /// GET {prefix}/authorize
     /// Redirects the user to the upstream login page (or the consent page for metadata-document
     /// clients) passing a signed HMAC state token.
     /// </summary>
@@ -385,7 +385,7 @@ internal static class OAuthEndpoints
     }
 
     /// <summary>
-    /// Step 5: GET on the upstream provider's callback path.
+    /// GET on the upstream provider's callback path.
     /// Receives the upstream provider's callback with the authorization code, verifies
     /// the signed state, exchanges the code for identity claims, issues our own
     /// authorization code, and redirects back to the MCP client.
@@ -483,12 +483,12 @@ internal static class OAuthEndpoints
 
         // The raw code is 32 hex characters from a GUID and is only sent to the client; the store
         // gets its hash, which the token endpoint recomputes from the submitted code.
-        var virtualCode = Guid.NewGuid().ToString("N");
+        var authorizationCode = Guid.NewGuid().ToString("N");
         // The entry binds the code to client, redirect URI, PKCE challenge and issuer so the token
         // endpoint can check each one; it expires five minutes after creation.
         var codeEntry = new AuthorizationCodeEntry
         {
-            CodeHash = TokenHasher.Hash(virtualCode),
+            CodeHash = TokenHasher.Hash(authorizationCode),
             ClientId = authState.ClientId,
             RedirectUri = authState.RedirectUri,
             CodeChallenge = authState.CodeChallenge,
@@ -505,7 +505,7 @@ internal static class OAuthEndpoints
 
         var redirectUrl = authState.RedirectUri +
             (authState.RedirectUri.Contains('?') ? "&" : "?") +
-            $"code={Uri.EscapeDataString(virtualCode)}";
+            $"code={Uri.EscapeDataString(authorizationCode)}";
 
         if (!string.IsNullOrEmpty(authState.OriginalState))
         {
@@ -519,7 +519,7 @@ internal static class OAuthEndpoints
     }
 
     /// <summary>
-    /// Step 6-8: POST {prefix}/token
+    /// POST {prefix}/token
     /// Handles authorization_code and refresh_token grants.
     /// </summary>
     private static async Task<IResult> HandleToken(
