@@ -306,7 +306,7 @@ internal sealed class DbOAuthStateStore : IOAuthStateStore
             while (reader.Read())
                 items.Add(ReadRefreshToken(reader));
 
-            return (Items: (IReadOnlyList<RefreshTokenEntry>)items, Total: total);
+            return (Entries: (IReadOnlyList<RefreshTokenEntry>)items, Total: total);
         });
         return Task.FromResult(result);
     }
